@@ -107,7 +107,7 @@ namespace ShieldBubble
 
                         Net.ClientSendAck(sp.m_uid);
 
-                        if (!warnedNoConfig && Time.time - serverReadyTime >= 15f)
+                        if (!warnedNoConfig && !Net.HasServerConfig && Time.time - serverReadyTime >= 15f)
                         {
                             warnedNoConfig = true;
                             Logger.LogWarning("[ShieldBubble] no server config received after 15 s: "
