@@ -23,13 +23,7 @@ namespace ShieldBubble.Example
             string mode = args[0];
             int port = int.Parse(args[1]);
 
-            BaseUnityPlugin plugin = null;
-            string configFile = null;
-            if (mode != "vanilla")
-            {
-                plugin = Chainloader.Load(typeof(Plugin).Assembly, args[2]);
-                configFile = Path.Combine(args[2], plugin.Info.Metadata.GUID + ".cfg");
-            }
+            var config = mode == "vanilla" ? null : Chainloader.Load(typeof(Plugin).Assembly, args[2]).Config;
             var znet = new GameObject().AddComponent<ZNet>();
             if (mode == "server")
                 znet.StartServer(port);
@@ -38,7 +32,8 @@ namespace ShieldBubble.Example
             var generator = new GameObject().AddComponent<ShieldGenerator>();
             var dome = new GameObject().AddComponent<ShieldDomeImageEffect>();
 
-            DateTime configWritten = configFile == null ? default : File.GetLastWriteTimeUtc(configFile);
+            DateTime LastWrite() => config == null ? default : File.GetLastWriteTimeUtc(config.ConfigFilePath);
+            DateTime configWritten = LastWrite();
             string shown = null;
             var clock = Stopwatch.StartNew();
             double last = 0;
@@ -49,10 +44,11 @@ namespace ShieldBubble.Example
                 PlayerLoop.Step((float)(now - last));
                 last = now;
 
-                if (configFile != null && File.GetLastWriteTimeUtc(configFile) != configWritten)
+                DateTime written = LastWrite();
+                if (written != configWritten)
                 {
-                    configWritten = File.GetLastWriteTimeUtc(configFile);
-                    plugin.Config.Reload();
+                    configWritten = written;
+                    config.Reload();
                 }
                 string line = $"shield radius {generator.m_radius:0} m, dome draw distance {dome.m_drawDistance:0} m";
                 if (line != shown)

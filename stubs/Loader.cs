@@ -79,19 +79,21 @@ namespace BepInEx.Configuration
     /// </summary>
     public class ConfigFile
     {
-        private readonly string _path;
         private readonly Dictionary<string, ConfigEntryBase> _entries = new Dictionary<string, ConfigEntryBase>();
 
         public ConfigFile(string path)
         {
-            _path = path;
+            ConfigFilePath = path;
         }
+
+        public string ConfigFilePath { get; }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
             var entry = new ConfigEntry<T>(defaultValue, configDescription.AcceptableValues);
-            _entries[section + "." + key] = entry;
-            if (ReadFile().TryGetValue(section + "." + key, out var text))
+            string name = section + "." + key;
+            _entries[name] = entry;
+            if (ReadFile().TryGetValue(name, out var text))
                 entry.SetSerializedValue(text);
             return entry;
         }
@@ -111,10 +113,10 @@ namespace BepInEx.Configuration
         private Dictionary<string, string> ReadFile()
         {
             var values = new Dictionary<string, string>();
-            if (!File.Exists(_path))
+            if (!File.Exists(ConfigFilePath))
                 return values;
             string section = "";
-            foreach (var raw in File.ReadAllLines(_path))
+            foreach (var raw in File.ReadAllLines(ConfigFilePath))
             {
                 var line = raw.Trim();
                 int equals = line.IndexOf('=');
