@@ -188,8 +188,9 @@ namespace ShieldBubble
 
                 long uid = peer.m_uid;
 
-                // Enabled=false -> skip enforcement entirely.
-                if (!enabled) continue;
+                // Enabled=false -> skip enforcement and repushes; acked peers still get the change
+                // that turned it off, so they stop using the old server config.
+                if (!enabled && !(s_dirty && s_acked.ContainsKey(uid))) continue;
 
                 // 3a. Enforcement
                 if (!s_acked.TryGetValue(uid, out bool acked))

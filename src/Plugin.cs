@@ -61,14 +61,15 @@ namespace ShieldBubble
 
         private IEnumerator RegisterHandlersLoop()
         {
+            ZRoutedRpc registered = null;
             while (true)
             {
                 var m = ZRoutedRpc.instance;
                 var instance = ZNet.instance;
-                if (m != null && instance != null)
+                if (m != null && instance != null && m != registered)
                 {
-                    // Each side registers only the RPC it receives; registration happens once, the
-                    // first time both networking singletons exist.
+                    // Each side registers only the RPC it receives; registration happens once per
+                    // router, since each new session (joined or hosted) brings a new one.
                     if (instance.IsServer())
                     {
                         m.Register(Net.RpcModAck, Net.ServerOnModAck);
@@ -79,7 +80,7 @@ namespace ShieldBubble
                         m.Register<float, bool>(Net.RpcConfig, Net.ClientOnServerConfig);
                         Logger.LogInfo("[ShieldBubble] handlers registered (client: SRConfig)");
                     }
-                    yield break;
+                    registered = m;
                 }
                 yield return Wait1s;
             }

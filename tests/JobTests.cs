@@ -57,6 +57,9 @@ namespace ShieldBubble.Tests
             Assert.Contains("[ShieldBubble] Radius changed to 200 m", Log);
             Run(1f);
             Assert.Contains(" SRConfig 200 True", client.Received());
+            Configure("Radius = 200\nEnabled = false\n");
+            Run(1f);
+            Assert.Contains(" SRConfig 200 False", client.Received());
         }
 
         [Fact]
@@ -101,6 +104,14 @@ namespace ShieldBubble.Tests
             Assert.True(vanilla.Closed());
             Assert.False(modded.Closed());
             Assert.Equal(2, Count(modded.Received(), "SRConfig"));
+
+            // Hosting a new session brings a new router, which must get the handler too.
+            Server(out int next);
+            Run(1f);
+            using var rejoined = Remote.Join(next, 44);
+            rejoined.Send("rpc 44 SRModAck");
+            Run(1f);
+            Assert.Contains(" SRConfig 120 True", rejoined.Received());
         }
     }
 }
