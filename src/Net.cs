@@ -188,8 +188,8 @@ namespace ShieldBubble
 
                 long uid = peer.m_uid;
 
-                // Enabled=false -> skip enforcement and repushes; acked peers still get the change
-                // that turned it off, so they stop using the old server config.
+                // Enabled=false -> skip enforcement and repushes; acked peers still get each change,
+                // so the one that turned it off stops them using the old server config.
                 if (!enabled && !(s_dirty && s_acked.ContainsKey(uid))) continue;
 
                 // 3a. Enforcement
