@@ -63,11 +63,11 @@ namespace ShieldBubble
             // or the connection drops.
             if (HasServerConfig) return;   // done -- stop acking
             if (serverUid <= 0) return;     // invalid UID, wait for handshake
-            var m = ZRoutedRpc.instance;
-            if (m == null) return;
+            var routed = ZRoutedRpc.instance;
+            if (routed == null) return;
             s_ackRetransmits++;
             Plugin.Warn($"[ShieldBubble] ack retransmit n={s_ackRetransmits} → uid {serverUid}");
-            m.InvokeRoutedRPC(serverUid, RpcModAck);
+            routed.InvokeRoutedRPC(serverUid, RpcModAck);
         }
 
         /// Client: receive server distribution.
@@ -116,9 +116,9 @@ namespace ShieldBubble
             s_acked[senderUid] = true;
             if (!ConfigStore.Enabled)
                 return;   // ack recorded, but no immediate push when disabled
-            var m = ZRoutedRpc.instance;
-            if (m == null) return;
-            m.InvokeRoutedRPC(senderUid, RpcConfig, ConfigStore.Radius, ConfigStore.Enabled);
+            var routed = ZRoutedRpc.instance;
+            if (routed == null) return;
+            routed.InvokeRoutedRPC(senderUid, RpcConfig, ConfigStore.Radius, ConfigStore.Enabled);
             // Stamps the repush timer with the time of the last poll, since this handler has no
             // clock of its own.
             s_lastPush[senderUid] = s_now;

@@ -64,23 +64,23 @@ namespace ShieldBubble
             ZRoutedRpc registered = null;
             while (true)
             {
-                var m = ZRoutedRpc.instance;
-                var instance = ZNet.instance;
-                if (m != null && instance != null && m != registered)
+                var routed = ZRoutedRpc.instance;
+                var z = ZNet.instance;
+                if (routed != null && z != null && routed != registered)
                 {
                     // Each side registers only the RPC it receives; registration happens once per
                     // router, since each new session (joined or hosted) brings a new one.
-                    if (instance.IsServer())
+                    if (z.IsServer())
                     {
-                        m.Register(Net.RpcModAck, Net.ServerOnModAck);
+                        routed.Register(Net.RpcModAck, Net.ServerOnModAck);
                         Logger.LogInfo("[ShieldBubble] handlers registered (server: SRModAck)");
                     }
                     else
                     {
-                        m.Register<float, bool>(Net.RpcConfig, Net.ClientOnServerConfig);
+                        routed.Register<float, bool>(Net.RpcConfig, Net.ClientOnServerConfig);
                         Logger.LogInfo("[ShieldBubble] handlers registered (client: SRConfig)");
                     }
-                    registered = m;
+                    registered = routed;
                 }
                 yield return Wait1s;
             }
