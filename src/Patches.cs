@@ -29,7 +29,7 @@ namespace ShieldBubble
             __instance.m_minShieldRadius = radius;
             __instance.m_maxShieldRadius = radius;
             // Quick grow and retract speed so the dome reaches the fixed radius fast.
-            __instance.m_startStopSpeed = 5f; // fast grow/retract
+            __instance.m_startStopSpeed = 5f;
         }
 
         // Keep the shield radius and its private target pinned to the effective radius after each update.
