@@ -17,12 +17,12 @@ namespace ShieldBubble
         public const float RepushSeconds = 10f;
 
         // Radius range accepted from the server (matches the Radius config range)
-        private const float MinRadius = 1f;
+        public const float MinRadius = 1f;
         /// <summary>
         /// Pushes outside this range are ignored by the client, which then keeps its previous
         /// server config or its local one.
         /// </summary>
-        private const float MaxRadius = 500f;
+        public const float MaxRadius = 500f;
 
         // Server dirty-flag: set by config changes
         private static bool s_dirty;

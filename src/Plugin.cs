@@ -21,7 +21,7 @@ namespace ShieldBubble
             Instance = this;
 
             _radius = Config.Bind("Shield", "Radius", 30f,
-                new ConfigDescription("Shield generator radius in meters (1-500).", new AcceptableValueRange<float>(1f, 500f)));
+                new ConfigDescription("Shield generator radius in meters (1-500).", new AcceptableValueRange<float>(Net.MinRadius, Net.MaxRadius)));
             _enabled = Config.Bind("Shield", "Enabled", true,
                 new ConfigDescription("Enable the mod."));
 
