@@ -193,7 +193,7 @@ namespace ShieldBubble
                 if (!enabled && !(s_dirty && s_acked.ContainsKey(uid))) continue;
 
                 // 3a. Enforcement
-                if (!s_acked.TryGetValue(uid, out _))
+                if (!s_acked.ContainsKey(uid))
                 {
                     // Not yet acked -- initialise window on first sight
                     if (!s_firstSeen.ContainsKey(uid))
